@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+
+namespace VelroVan.Views;
+
+public partial class LibraryGamePageView : UserControl
+{
+	/// <summary>
+	/// Code-behind only loads the XAML; bindings resolve against LibraryGameViewModel.
+	/// </summary>
+	public LibraryGamePageView()
+	{
+		InitializeComponent();
+	}
+}
