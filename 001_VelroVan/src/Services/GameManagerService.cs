@@ -21,6 +21,13 @@ public class GameManagerService : IGameManagerService
     public event EventHandler? GameLaunched;
     public HashSet<string> InvalidGameIds {get; set;}
 
+    public GameManagerService(IDatabaseService databaseService, IPopupService popupService)
+    {
+        _databaseService = databaseService;
+        _popupService = popupService;
+        InvalidGameIds = [];
+    }
+
     public async Task LaunchGameAsync(string exePath, string gameId)
     {
         // A missing executable raises an alert and returns without touching the database, so play
@@ -132,7 +139,7 @@ public class GameManagerService : IGameManagerService
         return game;
     }
 
-    public async Task<GameStatsDto?> GetGameStatsAsync(string gameId)
+    public async Task<GameStatsDto> GetGameStatsAsync(string gameId)
     {
         return await _databaseService.GetGameStatsAsync(gameId);
     }

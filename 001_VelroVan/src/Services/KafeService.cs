@@ -16,7 +16,10 @@ public class KafeService : IKafeService
     public ICollection<GameTagItem> GenreTags { get; set; } = new List<GameTagItem>();
     private Dictionary<string, string> _genreIdNameDictionary = new ();
     
-    const string Url = "https://games-stage.example/";
+    /// <summary>
+    /// VELROVAN_KAFE_URL points the launcher at another catalogue, such as the local stand-in.
+    /// </summary>
+    static readonly string Url = Environment.GetEnvironmentVariable("VELROVAN_KAFE_URL") ?? "https://games-stage.example/";
     
     private readonly HttpClient _httpClient = new();
     /// <summary>
@@ -49,7 +52,7 @@ public class KafeService : IKafeService
     /// A tuple containing the game listings and the total number of 
     /// listings that could be loaded when the user clicks on "Load more".
     /// </returns>
-    public async Task<(IEnumerable<GameItem>?, int)> GetGamesAsync(string query, IEnumerable<string> genreTags, int index)
+    public async Task<(IEnumerable<GameItem>? games, int totalCount)> GetGamesAsync(string query, IEnumerable<string> genreTags, int index)
     {
          // Each request is cancelled after 10 seconds, which surfaces as
          // OperationCanceledException.

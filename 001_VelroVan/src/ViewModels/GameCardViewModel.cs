@@ -100,7 +100,7 @@ public partial class GameCardViewModel : ViewModelBase
 
 	private async Task InitializeGameDetails(Pivo.Client.GameItem item)
 	{
-		var img = await _kafeService.GetThumbnailAsync(item.CoverImageId);
+		var img = await _kafeService.GetThumbnailAsync(item.CoverImageId, Resolution.Low);
 		// Falls back to the generic thumbnail when the cover fetch returns null.
 		Thumbnail = img ?? _gameManagerService.GetFallbackThumbnail();
 

@@ -117,6 +117,7 @@ public partial class LibraryPageViewModel : ViewModelBase, IDisposable
         _allGames = DisplayedAllGames.ToList();
         SetProperties();
         HasAnyGames = _allGames.Count > 0;
+        UpdateGenreTags();
         _isFetching = false;
     }
 

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace VelroVan.Views;
+
+public partial class GameCardView : UserControl
+{
+    public GameCardView()
+    {
+        InitializeComponent();
+    }
+}
