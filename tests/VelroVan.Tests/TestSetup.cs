@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using VelroVan.Tests;
 
@@ -28,7 +29,23 @@ public static class TestSetup
 
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseSkia().UseHarfBuzz()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .With<IStorageProviderFactory>(new StorageFake());
+
+    /// <summary>
+    /// The repository's root folder, five levels above the test binaries.
+    /// </summary>
+    public static readonly string RepoRoot = Path.GetFullPath(Path.Join(AppContext.BaseDirectory, "../../../../.."));
+
+    /// <summary>
+    /// Waits for work the view models start without awaiting; fails after ten seconds.
+    /// </summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 500 && !condition(); i++)
+            await Task.Delay(20);
+        Assert.True(condition(), "timed out waiting");
+    }
 
     /// <summary>
     /// A new empty folder under this run's root.
@@ -53,7 +70,7 @@ public sealed class KafeStubFixture : IDisposable
 
     public void Start()
     {
-        var dll = Path.Join(AppContext.BaseDirectory, "../../../../../stubs/KafeStub/bin",
+        var dll = Path.Join(TestSetup.RepoRoot, "stubs/KafeStub/bin",
             new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/KafeStub.dll");
         _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", $"http://127.0.0.1:{TestSetup.KafePort}"])
             { RedirectStandardOutput = true });
