@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +12,7 @@ namespace VelroVan.Tests;
 /// <summary>
 /// The catalogue jobs against the KAFE stand-in: the client (J8's source), search (J8), a game's
 /// page (J9) and downloading into the library (J10), through the container App.StartAsync builds.
-/// The database is shared by the run, so each test downloads or adds a different game.
+/// The database is shared, so each test downloads or adds a different game.
 /// </summary>
 [Collection("Kafe")]
 public class CatalogueTests(KafeStubFixture kafe)
@@ -22,21 +21,18 @@ public class CatalogueTests(KafeStubFixture kafe)
     private const string WindowsTag = "sKwAJ5znR1Y";
     private static readonly string[] NonWindowsGames = ["Penguin Parade", "Kernel Panic Racer", "Lunar Star Miner"];
 
-    private static async Task Until(Func<bool> condition, [CallerArgumentExpression(nameof(condition))] string what = "")
-    {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end)
-                Assert.Fail("Timed out waiting for " + what);
-            await Task.Delay(20);
-        }
-    }
+    private static CancellationToken Ct => TestContext.Current.CancellationToken;
 
-    private static async Task<ServiceProvider> Start()
+    /// <summary>
+    /// Starts the app with a fresh game data folder; the database is shared with the other tests, so
+    /// the games a test needs out of the library are removed first.
+    /// </summary>
+    private static async Task<ServiceProvider> Start(params string[] notInLibrary)
     {
         var services = await App.StartAsync();
         services.GetRequiredService<ISettingsService>().Settings.GameDataDirectory = TestSetup.NewDir();
+        foreach (var id in notInLibrary)
+            await services.GetRequiredService<IDatabaseService>().RemoveGameAsync(id);
         return services;
     }
 
@@ -45,7 +41,7 @@ public class CatalogueTests(KafeStubFixture kafe)
     {
         ViewLocator.MainVm.ChangePage("discover");
         var page = Assert.IsType<DiscoverPageViewModel>(ViewLocator.MainVm.CurrentPage);
-        await Until(() => page.SearchResults.Count > 0 || page.ShowNoResultsText || page.ShowNoInternetText);
+        await TestSetup.Until(() => page.SearchResults.Count > 0 || page.ShowNoResultsText || page.ShowNoInternetText);
         return page;
     }
 
@@ -77,17 +73,17 @@ public class CatalogueTests(KafeStubFixture kafe)
     {
         var client = new PivoClient(Url, new HttpClient());
 
-        var second = await client.GamesAllAsync(1, 10, null, "iv", null, null, TestContext.Current.CancellationToken);
+        var second = await client.GamesAllAsync(1, 10, null, "iv", null, null, Ct);
         Assert.Equal("27", second.Headers["X-Total-Count"].Single());
         Assert.Equal(10, second.Result.Count);
         var first = second.Result.First();
         Assert.Equal(("g11", "Hollow Oath", "cover-violet", "r11"), (first.Id, first.Name.Iv, first.CoverImageId, first.LatestReleaseId));
 
-        var racing = await client.GamesAllAsync(0, 20, null, "iv", null, [WindowsTag, "tagRacing"]);
+        var racing = await client.GamesAllAsync(0, 20, null, "iv", null, [WindowsTag, "tagRacing"], Ct);
         Assert.Equal(["g05", "g10", "g26"], racing.Result.Select(g => g.Id));
         Assert.Equal("3", racing.Headers["X-Total-Count"].Single());
 
-        var release = (await client.ReleasesAsync("r03")).Result;
+        var release = (await client.ReleasesAsync("r03", Ct)).Result;
         Assert.Equal(("r03", "Star Hopper", "A small platformer and arcade game."), (release.Id, release.Name.Iv, release.Description.Iv));
         Assert.Equal(["Jan Sykora", "Ivo Lang"], release.Authors.Select(a => a.Name));
         Assert.Equal([(WindowsTag, "Windows"), ("tagPlatformer", "Platformer"), ("tagArcade", "Arcade")],
@@ -95,7 +91,7 @@ public class CatalogueTests(KafeStubFixture kafe)
         Assert.Equal([("cover-forest", "image/jpeg"), ("shot-night", "image/png")], release.Media.Select(m => (m.AttachmentId, m.MediaType)));
         Assert.Equal(["zip-alpha"], release.Downloads.Select(d => d.AttachmentId));
 
-        await Assert.ThrowsAsync<HttpRequestException>(() => client.ReleasesAsync("r99"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.ReleasesAsync("r99", Ct));
     }
 
     [AvaloniaFact]
@@ -110,7 +106,7 @@ public class CatalogueTests(KafeStubFixture kafe)
         Assert.Equal(24, Names(page).Distinct().Count());
         Assert.False(page.ShowLoadMoreButton);
         Assert.Empty(Names(page).Intersect(NonWindowsGames));
-        await Until(() => page.SearchResults.All(c => c.TagNames != null && c.Thumbnail != null));
+        await TestSetup.Until(() => page.SearchResults.All(c => c.TagNames != null && c.Thumbnail != null));
         Assert.All(page.SearchResults, c => Assert.Contains("Windows", c.TagNames));
     }
 
@@ -133,7 +129,7 @@ public class CatalogueTests(KafeStubFixture kafe)
         page.Genres.Single(g => g.Tag.Name.Iv == "Racing").IsChecked = true;
         await page.SearchKafe();
         Assert.Equal(["Turbo Tarmac", "Neon Drift", "Ashen Rally"], Names(page));
-        await Until(() => page.SearchResults.All(c => c.TagNames != null));
+        await TestSetup.Until(() => page.SearchResults.All(c => c.TagNames != null));
         Assert.All(page.SearchResults, c => Assert.Contains("Racing", c.TagNames));
 
         page.Query = "no such game";
@@ -166,7 +162,7 @@ public class CatalogueTests(KafeStubFixture kafe)
     [AvaloniaFact]
     public async Task GamePage_ShowsReleaseImagesOnlyAndDownloadState()
     {
-        await Start();
+        await Start("g01");
         var page = await Open("Ember Knight");
         Assert.True(ViewLocator.MainVm.CanGoBack);
         Assert.Equal("g01", page.GameId);
@@ -175,7 +171,7 @@ public class CatalogueTests(KafeStubFixture kafe)
         Assert.Equal(["Windows", "Action", "Platformer"], page.TagNames);
         Assert.Equal(DownloadState.NotDownloaded, page.DownloadState);
         // png, mp4, png: the video is not a gallery image.
-        await Until(() => page.GalleryImages.Count == 2 && page.Thumbnail != null);
+        await TestSetup.Until(() => page.GalleryImages.Count == 2 && page.Thumbnail != null);
 
         var harbor = await Open("Quiet Harbor");
         Assert.Equal(DownloadState.CannotDownload, harbor.DownloadState);
@@ -184,7 +180,7 @@ public class CatalogueTests(KafeStubFixture kafe)
     [AvaloniaFact]
     public async Task GamePage_OfGameInLibrary_IsInLibrary()
     {
-        var services = await Start();
+        var services = await Start("g09");
         var db = services.GetRequiredService<IDatabaseService>();
         await db.AddGameAsync("g09", TestSetup.NewDir());
         try
@@ -208,7 +204,7 @@ public class CatalogueTests(KafeStubFixture kafe)
     [AvaloniaFact]
     public async Task Download_InstallsGameThatLibraryListsAndLaunches()
     {
-        var services = await Start();
+        var services = await Start("g02");
         var dataDir = services.GetRequiredService<ISettingsService>().Settings.GameDataDirectory;
         var db = services.GetRequiredService<IDatabaseService>();
         var page = await Open("Puzzle Pipes");
@@ -227,12 +223,12 @@ public class CatalogueTests(KafeStubFixture kafe)
         Assert.Equal(["cover-ocean.jpeg", "shot-day.jpeg"], Directory.GetFiles(Path.Join(dir, "img")).Select(f => Path.GetFileName(f)).Order());
 
         var library = services.GetRequiredService<LibraryPageViewModel>();
-        await Until(() => library.DisplayedAllGames.Any(c => c.GameDetails.GameId == "g02"));
+        await TestSetup.Until(() => library.DisplayedAllGames.Any(c => c.GameDetails.GameId == "g02"));
         var card = library.DisplayedAllGames.Single(c => c.GameDetails.GameId == "g02");
         Assert.Equal("Puzzle Pipes", card.Name);
         await services.GetRequiredService<IGameManagerService>().LaunchGameAsync(card.GameDetails.FullExePath, "g02");
         var log = Path.Join(dir, "Bravo", "played.log");
-        await Until(() => File.Exists(log) && File.ReadAllText(log).Contains("zip-bravo Bravo.exe started"));
+        await TestSetup.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("zip-bravo Bravo.exe started"));
         Assert.Equal(1, (await db.GetGameStatsAsync("g02")).PlayCount);
         library.Dispose();
     }
@@ -240,7 +236,7 @@ public class CatalogueTests(KafeStubFixture kafe)
     [AvaloniaFact]
     public async Task Download_Cancelled_LeavesGameOutOfLibrary()
     {
-        var services = await Start();
+        var services = await Start("g04");
         var page = await Open("Crypt Lantern");
 
         var download = page.DownloadGame();
@@ -257,7 +253,7 @@ public class CatalogueTests(KafeStubFixture kafe)
     [AvaloniaFact]
     public async Task Download_RefusedWhileDownloadingInLibraryOrWithoutFile()
     {
-        var services = await Start();
+        var services = await Start("g05");
         var db = services.GetRequiredService<IDatabaseService>();
         var downloading = services.GetRequiredService<IGameImporterService>().CurrentlyDownloadingGameIds;
         var page = await Open("Turbo Tarmac");

@@ -69,10 +69,15 @@ public class StartTests
         var services = await App.StartAsync();
         var settings = services.GetRequiredService<SettingsPageViewModel>();
         var dir = TestSetup.NewDir();
+        // The toggle saves without waiting, so the file is read once that write has let go of it.
+        settings.PresentationModeChecked = false;
+        await TestSetup.Until(() =>
+        {
+            try { return File.ReadAllText(AppPaths.SettingsFilePath).Contains("\"PresentationMode\": false"); }
+            catch (IOException) { return false; }
+        });
         StorageFake.Picked.Enqueue([dir]);
         await settings.ChangeGameDataDirAsync(new Window());
-        settings.PresentationModeChecked = false;
-        await TestSetup.Until(() => File.ReadAllText(AppPaths.SettingsFilePath).Contains("\"PresentationMode\": false"));
 
         services = await App.StartAsync();
         var reloaded = services.GetRequiredService<SettingsPageViewModel>();

@@ -23,7 +23,8 @@ public static class TestSetup
     [ModuleInitializer]
     public static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Join(Root, "config"));
+        // The folder must exist, or the application data folder resolves to the working directory.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Join(Root, "config")).FullName);
         Environment.SetEnvironmentVariable("VELROVAN_KAFE_URL", $"http://127.0.0.1:{KafePort}/");
     }
 
