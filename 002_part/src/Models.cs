@@ -1,9 +1,7 @@
 namespace Pivo.Client;
 
-public class SwaggerResponse<TResult>(int statusCode, IReadOnlyDictionary<string, IEnumerable<string>> headers,
-    TResult result)
+public class SwaggerResponse<TResult>(IReadOnlyDictionary<string, IEnumerable<string>> headers, TResult result)
 {
-    public int StatusCode { get; } = statusCode;
     public IReadOnlyDictionary<string, IEnumerable<string>> Headers { get; } = headers;
     public TResult Result { get; } = result;
 }

@@ -46,6 +46,6 @@ public class PivoClient(string baseUrl, HttpClient httpClient)
         var headers = response.Headers.Concat(response.Content.Headers)
             .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
         var result = await response.Content.ReadFromJsonAsync<T>(JsonOpts, cancellationToken);
-        return new SwaggerResponse<T>((int)response.StatusCode, headers, result!);
+        return new SwaggerResponse<T>(headers, result!);
     }
 }
