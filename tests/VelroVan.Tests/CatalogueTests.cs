@@ -241,6 +241,7 @@ public class CatalogueTests(KafeStubFixture kafe)
 
         var download = page.DownloadGame();
         page.CancelDownload();
+        page.CancelDownload(); // a second press before the download has stopped
         await download;
 
         Assert.Equal("Download was successfully cancelled.", TakeAlert());

@@ -81,6 +81,7 @@ public class ServiceRuleTests
     [Theory]
     [InlineData(null)] // no file
     [InlineData("null")] // deserializes to null
+    [InlineData("{ \"GameDataDirectory\": ")] // malformed
     [InlineData("""{ "GameDataDirectory": "", "PresentationMode": false }""")] // fails validation
     public async Task Settings_MissingOrInvalidFileIsReplacedByDefaults(string? content)
     {
@@ -151,7 +152,10 @@ public class ServiceRuleTests
         Assert.Equal(["first"], requested);
         Assert.Equal("first", popups.GetCurrentPopup()?.Description);
 
-        popups.GetCurrentPopup()!.Confirm!.Execute(null);
+        // A double click closes the first popup only; the second one stays up.
+        var firstPopup = popups.GetCurrentPopup()!;
+        firstPopup.Confirm!.Execute(null);
+        firstPopup.Confirm.Execute(null);
         await first.WaitAsync(Timeout, Ct);
         Assert.Equal(["first", "second"], requested);
         Assert.Equal("second", popups.GetCurrentPopup()?.Description);

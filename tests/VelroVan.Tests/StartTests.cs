@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using VelroVan.Interfaces;
 using VelroVan.Utils;
 using VelroVan.ViewModels;
+using VelroVan.Views;
 
 namespace VelroVan.Tests;
 
@@ -22,6 +24,11 @@ public class StartTests
         Assert.True(File.Exists(AppPaths.DbFilePath));
         Assert.Contains("\"PresentationMode\": true", File.ReadAllText(AppPaths.SettingsFilePath));
         Assert.IsType<LibraryPageViewModel>(ViewLocator.MainVm.CurrentPage);
+        var window = new MainWindow { DataContext = ViewLocator.MainVm };
+        window.Show();
+        var fallback = window.GetVisualDescendants().OfType<Border>().Single(x => x.Name == "PART_TransparencyFallback");
+        Assert.Equal(window.TransparencyBackgroundFallback, fallback.Background);
+        window.Close();
 
         var dir = TestSetup.NewDir();
         var db = services.GetRequiredService<IDatabaseService>();
@@ -29,9 +36,12 @@ public class StartTests
         var broken = Games.Make(dir, "broken", "Broken Game");
         File.Delete(Path.Join(broken, Games.Exe));
         await db.AddGameAsync("broken", broken);
+        var garbled = Games.Make(dir, "garbled", "Garbled Game");
+        File.WriteAllText(Path.Join(garbled, "data.json"), "{ \"GameId\": ");
+        await db.AddGameAsync("garbled", garbled);
 
         services = await App.StartAsync();
-        Assert.Equal(["broken"], services.GetRequiredService<IGameManagerService>().InvalidGameIds);
+        Assert.Equal(["broken", "garbled"], services.GetRequiredService<IGameManagerService>().InvalidGameIds.Order());
         var library = (LibraryPageViewModel)ViewLocator.MainVm.CurrentPage;
         await TestSetup.Until(() => library.DisplayedAllGames.Count == 1);
         Assert.Equal("Valid Game", library.DisplayedAllGames[0].Name);

@@ -139,6 +139,8 @@ public class GameImporterService : IGameImporterService
         result = await ProcessImportedZip(tempPath);
         if (result.IsFailure)
         {
+            if (Directory.Exists(tempPath))
+                Directory.Delete(tempPath, true);
             _ = EnqueueImportErrorMessage(file, result.Error!);
             return false;
         }

@@ -41,7 +41,7 @@ public class GameManagerService : IGameManagerService
         }
         // Process.Start throws if the file cannot be run; the play record and GameLaunched then
         // never happen.
-        Process.Start(exePath);
+        Process.Start(exePath)?.Dispose();
         await _databaseService.UpdateGamePlayedAsync(gameId);
         GameLaunched?.Invoke(this, EventArgs.Empty);
     }
@@ -104,11 +104,18 @@ public class GameManagerService : IGameManagerService
             return null;
         }
 
-        // Malformed JSON throws here instead of returning null, so the exception reaches the
-        // caller.
-        var game = JsonSerializer.Deserialize<GameDto>(
-            await File.ReadAllTextAsync(dataFilePath),
-            JsonOpts);
+        // Malformed JSON counts as an invalid data file, like a missing one.
+        GameDto? game;
+        try
+        {
+            game = JsonSerializer.Deserialize<GameDto>(
+                await File.ReadAllTextAsync(dataFilePath),
+                JsonOpts);
+        }
+        catch (JsonException)
+        {
+            game = null;
+        }
         
         // Data file must exist and contain valid JSON
         if (game == null)
@@ -173,7 +180,8 @@ public class GameManagerService : IGameManagerService
     {
         try
         {
-            return new Bitmap(AssetLoader.Open(new System.Uri("avares://VelroVan/Assets/default-thumbnail.jpg")));
+            using var stream = AssetLoader.Open(new System.Uri("avares://VelroVan/Assets/default-thumbnail.jpg"));
+            return new Bitmap(stream);
         }
         catch (Exception e)
         {

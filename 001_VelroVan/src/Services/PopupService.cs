@@ -91,8 +91,9 @@ public class PopupService : IPopupService
     {
         // The result is set before dequeuing, and TrySetResult ignores a second close.
         popup.CompletionSource.TrySetResult(result);
-        // ClosePopup always dequeues the head, even if the popup passed in is a different one.
-        if (!PopupQueue.TryDequeue(out _)) return;
+        // Only the popup on screen (the head) is dequeued, so a second close of the same popup
+        // leaves the next one queued.
+        if (!PopupQueue.TryPeek(out var head) || head != popup || !PopupQueue.TryDequeue(out _)) return;
         IsPopupShown = false;
         PopupClosed?.Invoke();
         TryShowNext();

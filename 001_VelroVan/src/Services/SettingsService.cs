@@ -81,9 +81,16 @@ public class SettingsService : ISettingsService
         }
         
         var json = await File.ReadAllTextAsync(path);
-        // Malformed JSON throws here; only a literal null or empty object path falls back to
-        // defaults.
-        var settings = JsonSerializer.Deserialize<SettingsDto>(json, _jsonOpts);
+        // Malformed JSON, like a literal null, falls back to defaults.
+        SettingsDto? settings;
+        try
+        {
+            settings = JsonSerializer.Deserialize<SettingsDto>(json, _jsonOpts);
+        }
+        catch (JsonException)
+        {
+            settings = null;
+        }
         if (settings == null)
         {
             await WriteDefaultSettings(path);
@@ -106,10 +113,18 @@ public class SettingsService : ISettingsService
         Settings = GetDefaultSettings(); 
         await WriteSettingsFile(path);
         var gameDir = Settings.GameDataDirectory;
-        // The default game folder is created even if writing the settings file failed.
+        // The default game folder is created even if writing the settings file failed; a folder
+        // that cannot be created is left for the user to change in the settings.
         if (!Directory.Exists(gameDir))
         {
-             Directory.CreateDirectory(gameDir);
+            try
+            {
+                Directory.CreateDirectory(gameDir);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
         }
     }
 

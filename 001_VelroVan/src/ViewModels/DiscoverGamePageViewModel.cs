@@ -133,10 +133,13 @@ public partial class DiscoverGamePageViewModel : ViewModelBase
         _gameImporterService.CurrentlyDownloadingGameIds.Remove(GameId);
     }
     /// <summary>
-    /// Cancel then dispose leaves the source unusable until DownloadGame creates a new one.
+    /// Cancel then dispose leaves the source unusable until DownloadGame creates a new one; a
+    /// second cancel before then does nothing.
     /// </summary>
     public void CancelDownload()
     {
+        if (_cancelTokenSrc.IsCancellationRequested)
+            return;
         _cancelTokenSrc.Cancel();
         _cancelTokenSrc.Dispose();
     }

@@ -27,6 +27,8 @@ public partial class DiscoverPageViewModel : ViewModelBase
     private bool _showNoInternetText;
 
     private HashSet<string> _installedGames;
+
+    private Task _installedGamesUpdate;
     
     private int _searchIndex = 0;
 
@@ -52,9 +54,9 @@ public partial class DiscoverPageViewModel : ViewModelBase
             Genres.Add(new GenreTagCheckboxItem { Tag = genre, IsChecked = false });
         }
         
-        // Neither call is awaited; the search can reach AddSearchResults before _installedGames is
-        // filled.
-        UpdateInstalledGames();
+        // Neither call is awaited; AddSearchResults awaits the installed-games update before it
+        // reads _installedGames.
+        _installedGamesUpdate = UpdateInstalledGames();
         SearchKafe();
     }
 
@@ -130,6 +132,7 @@ public partial class DiscoverPageViewModel : ViewModelBase
             Genres = genreTags
         };
         
+        await _installedGamesUpdate;
         foreach (var result in searchResults)
         {
             SearchResults.Add(new GameCardViewModel(result, _router, _dbService, _gameManagerService, _kafeService, _installedGames.Contains(result.Id)));

@@ -63,7 +63,7 @@ public partial class LibraryPageViewModel : ViewModelBase, IDisposable
         {
             if (_availableGenreIds.Contains(tag.Id))
             {
-                var checkbox = new GenreTagCheckboxItem { Tag = tag, IsChecked = false };
+                var checkbox = new GenreTagCheckboxItem { Tag = tag, IsChecked = _selectedGenreIds.Contains(tag.Id) };
                 Genres.Add(checkbox);
             }
         }
@@ -86,8 +86,7 @@ public partial class LibraryPageViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Overlapping calls return at once while a fetch is running, so an import or launch during a
-    /// fetch is not reloaded. If a database call throws, the flag stays set and every later fetch
-    /// is skipped.
+    /// fetch is not reloaded. The flag is cleared even if a database call throws.
     /// </summary>
     public async Task FetchData()
     {
@@ -95,30 +94,39 @@ public partial class LibraryPageViewModel : ViewModelBase, IDisposable
             return;
 
         _isFetching = true;
-        var lastPlayedGames = await _dbService.GetLastPlayedGamesAsync(4);
-        var allGames = await _dbService.GetAllGamesAsync();
-        LastPlayedGames.Clear();
-        lastPlayedGames
-            .Select(CreateGameCard)
-            .Where(IsCardValid)
-            .ToList()
-            .ForEach(item => LastPlayedGames.Add(item));
+        try
+        {
+            var lastPlayedGames = await _dbService.GetLastPlayedGamesAsync(4);
+            var allGames = await _dbService.GetAllGamesAsync();
+            LastPlayedGames.Clear();
+            lastPlayedGames
+                .Select(CreateGameCard)
+                .Where(IsCardValid)
+                .ToList()
+                .ForEach(item => LastPlayedGames.Add(item));
 
-        DisplayedAllGames.Clear();
-        allGames
-            .Select(CreateGameCard)
-            .Where(IsCardValid)
-            .OrderBy(x => x.Name)
-            .ToList()
-            .ForEach(x => DisplayedAllGames.Add(x));
+            DisplayedAllGames.Clear();
+            allGames
+                .Select(CreateGameCard)
+                .Where(IsCardValid)
+                .OrderBy(x => x.Name)
+                .ToList()
+                .ForEach(x => DisplayedAllGames.Add(x));
 
-        // The unfiltered master list is taken from the sorted, validated cards, so FilterGames
-        // always narrows this snapshot rather than re-querying the database.
-        _allGames = DisplayedAllGames.ToList();
-        SetProperties();
-        HasAnyGames = _allGames.Count > 0;
-        UpdateGenreTags();
-        _isFetching = false;
+            // The unfiltered master list is taken from the sorted, validated cards, so FilterGames
+            // always narrows this snapshot rather than re-querying the database.
+            _allGames = DisplayedAllGames.ToList();
+            SetProperties();
+            HasAnyGames = _allGames.Count > 0;
+            UpdateGenreTags();
+            // A reload keeps the visible query and genre selection applied; the tag list above is
+            // still taken from the whole library.
+            FilterGames();
+        }
+        finally
+        {
+            _isFetching = false;
+        }
     }
 
     [RelayCommand]

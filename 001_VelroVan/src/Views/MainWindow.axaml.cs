@@ -18,6 +18,7 @@ public partial class MainWindow : Window
 
     protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
     {
+        base.OnApplyTemplate(e);
         // Only Windows gets the maximized padding; other platforms return before the style is
         // added.
         if (!OperatingSystem.IsWindows()) return;
