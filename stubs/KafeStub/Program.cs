@@ -2,7 +2,6 @@
 // It serves, from the data folder beside the built dll, what the launcher's Pivo.Client and
 // KafeService ask for (games, releases, tags, downloads), for local runs and tests.
 // Run: dotnet run --project stubs/KafeStub -- --urls http://127.0.0.1:5080
-// Another data folder can be given with --data DIR.
 using System.Text.Json;
 using Microsoft.AspNetCore.StaticFiles;
 
@@ -10,7 +9,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning); // no log line per request
 var app = builder.Build();
 
-var dataDir = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data"));
+var dataDir = Path.Combine(AppContext.BaseDirectory, "data");
 var filesDir = Path.Combine(dataDir, "files");
 T Load<T>(string name) =>
     JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(dataDir, name)), JsonSerializerOptions.Web)
