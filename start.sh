@@ -9,4 +9,4 @@ if [ -z "$DISPLAY" ]; then
 fi
 dotnet stubs/KafeStub/bin/Debug/net10.0/KafeStub.dll --urls http://127.0.0.1:5080 &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
-VELROVAN_KAFE_URL=http://127.0.0.1:5080/ dotnet 001_VelroVan/bin/Debug/net10.0/VelroVan.dll
+VELROVAN_KAFE_URL=http://127.0.0.1:5080/ dotnet VelroVan/bin/Debug/net10.0/VelroVan.dll
