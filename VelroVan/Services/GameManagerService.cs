@@ -180,7 +180,7 @@ public class GameManagerService : IGameManagerService
     {
         try
         {
-            using var stream = AssetLoader.Open(new System.Uri("avares://VelroVan/Assets/default-thumbnail.jpg"));
+            using var stream = AssetLoader.Open(new Uri("avares://VelroVan/Assets/default-thumbnail.jpg"));
             return new Bitmap(stream);
         }
         catch (Exception e)

@@ -117,8 +117,7 @@ public partial class DiscoverPageViewModel : ViewModelBase
 
         // All three flags are cleared first so only the outcome of this request shows.
         ShowLoadMoreButton = ShowNoResultsText = ShowNoInternetText = false;
-        var genreTags = selectedGenres;
-        var (searchResults, total) = await _kafeService.GetGamesAsync(query, genreTags, idx);
+        var (searchResults, total) = await _kafeService.GetGamesAsync(query, selectedGenres, idx);
         if (searchResults == null)
         {
             return false;
@@ -129,7 +128,7 @@ public partial class DiscoverPageViewModel : ViewModelBase
         _lastUsedQuery = new Query
         {
             TextQuery = query,
-            Genres = genreTags
+            Genres = selectedGenres
         };
         
         await _installedGamesUpdate;

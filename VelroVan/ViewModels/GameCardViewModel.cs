@@ -19,7 +19,7 @@ public partial class GameCardViewModel : ViewModelBase
 	/// Stays null for cards built from a local stub, and GoToPage uses that null to pick the
 	/// library page.
 	/// </summary>
-	private readonly Pivo.Client.GameItem _kafeGameItem = null!;
+	private readonly GameItem _kafeGameItem = null!;
 
 	private readonly HistoryRouter<ViewModelBase> _router;
 	private readonly IDatabaseService _dbService;
@@ -28,7 +28,7 @@ public partial class GameCardViewModel : ViewModelBase
 
 	private readonly JsonSerializerOptions _jsonOpts = new() { PropertyNameCaseInsensitive = true };
 
-	private Pivo.Client.GameReleaseDetail _releaseDetail = null!;
+	private GameReleaseDetail _releaseDetail = null!;
 
 	public Game GameDetails { get; private set; } = null!;
 
@@ -98,7 +98,7 @@ public partial class GameCardViewModel : ViewModelBase
 		InitializeGameDetails(item);
 	}
 
-	private async Task InitializeGameDetails(Pivo.Client.GameItem item)
+	private async Task InitializeGameDetails(GameItem item)
 	{
 		var img = await _kafeService.GetThumbnailAsync(item.CoverImageId, Resolution.Low);
 		// Falls back to the generic thumbnail when the cover fetch returns null.

@@ -30,7 +30,7 @@ public partial class SettingsPageViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty]
     private string _versionText = "Launcher for Accessing Games and Easy Running (LAGER) v" 
-        + Assembly.GetExecutingAssembly().GetName().Version?.ToString()!;
+        + Assembly.GetExecutingAssembly().GetName().Version?.ToString();
 
     public SettingsPageViewModel(ISettingsService settingsService)
     {
